@@ -1,0 +1,32 @@
+using System;
+using System.ComponentModel.Composition;
+using Microsoft.VisualStudio.Language.Intellisense;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Tagging;
+using Microsoft.VisualStudio.Utilities;
+
+namespace VsGoToMarket.QuickInfo;
+
+/// <summary>
+/// Create ErrorQuickInfoSource for all buffers
+/// </summary>
+[Export(typeof(IAsyncQuickInfoSourceProvider))]
+[Name("ErrorQuickInfoProvider")]
+[ContentType("markdown")]
+[ContentType("vs-markdown")]
+[Order]
+internal class ErrorQuickInfoProvider : IAsyncQuickInfoSourceProvider
+{
+    [Import]
+    internal IBufferTagAggregatorFactoryService TagAggregatorService;
+
+    public IAsyncQuickInfoSource TryCreateQuickInfoSource(ITextBuffer textBuffer)
+    {
+        // The aggregator is created lazily, only on the first hover, and the Lazy is tied to this
+        // buffer.
+        Lazy<ITagAggregator<IErrorTag>> tagger = new(() => TagAggregatorService.CreateTagAggregator<IErrorTag>(textBuffer));
+        // One source per buffer: later calls reuse the stored source, and the new Lazy built on
+        // each call is discarded.
+        return textBuffer.Properties.GetOrCreateSingletonProperty(() => new ErrorQuickInfoSource(textBuffer, tagger));
+    }
+}
