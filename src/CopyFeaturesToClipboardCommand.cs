@@ -46,7 +46,7 @@ public class CopyFeaturesToClipboardCommand : IWorkspaceCommandHandler
 
         if (!IsSupportedCommand(pguidCmdGroup, nCmdID))
         {
-            return VSConstants.DV_E_NOTFOUND;
+            return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
         }
 
         // Relies on QueryStatus having enabled the command for a single file node.

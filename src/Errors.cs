@@ -35,7 +35,7 @@ namespace VsGoToMarket
             ErrorCategory = category;
         }
 
-        private Error(string fileName)
+        internal Error(string fileName)
         {
             // Note that the file name itself is passed as the parameter name.
             if (string.IsNullOrEmpty(fileName))

@@ -42,7 +42,7 @@ public class GenerateBulletinsCommand : IWorkspaceCommandHandler
 
         if (!IsSupportedCommand(pguidCmdGroup, nCmdID))
         {
-            return VSConstants.DV_E_NOTFOUND;
+            return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
         }
 
         IFileNode node = selection.FirstOrDefault() as IFileNode;

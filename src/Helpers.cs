@@ -167,6 +167,14 @@ namespace VsGoToMarket
         /// </summary>
         private static bool IsFileInGtmDirectoryCore(string filePath)
         {
+            return FindConfigFile(filePath) != null;
+        }
+
+        /// <summary>
+        /// The nearest .gtmconfig file in the file's folder or above it, or null when there is none
+        /// </summary>
+        public static string FindConfigFile(string filePath)
+        {
             // The loop stops at the root, whose Parent is null, so a .gtmconfig at the drive root
             // is never checked.
             var dir = new FileInfo(filePath).Directory;
@@ -177,13 +185,13 @@ namespace VsGoToMarket
                 var configFile = dir.EnumerateFiles("*.gtmconfig", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 if (configFile != null)
                 {
-                    return true;
+                    return configFile.FullName;
                 }
 
                 dir = dir.Parent;
             }
 
-            return false;
+            return null;
         }
 
         /// <summary>

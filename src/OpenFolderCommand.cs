@@ -13,9 +13,8 @@ namespace VsGoToMarket
     {
         protected override async Task ExecuteAsync(OleMenuCmdEventArgs e)
         {
-            // If OneDriveCommercial is unset, GetEnvironmentVariable returns null and Path.Combine
-            // throws, so the dialog fallback is not reached.
-            var defaultPath = Path.Combine(Environment.GetEnvironmentVariable("OneDriveCommercial"), "VS GTM", "What's New");
+            // If OneDriveCommercial is unset there is no default folder, and the dialog below opens.
+            var defaultPath = Environment.GetEnvironmentVariable("OneDriveCommercial") is string oneDrive ? Path.Combine(oneDrive, "VS GTM", "What's New") : null;
 
             if (Directory.Exists(defaultPath))
             {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Community.VisualStudio.Toolkit;
 
 using Microsoft.VisualStudio;
-using Microsoft.VisualStudio.ImageCatalog;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;

@@ -51,10 +51,10 @@ internal class HeaderQuickInfoSource : IAsyncQuickInfoSource
                 var quickInfoContentDefinition = new ContainerElement(
                     ContainerElementStyle.Stacked,
                     new ClassifiedTextElement(
-                        new ClassifiedTextRun(PredefinedClassificationNames.Identifier, name + " ", ClassifiedTextRunStyle.Bold),
-                        new ClassifiedTextRun(PredefinedClassificationNames.Text, definitionParts)),
+                        new ClassifiedTextRun(PredefinedClassificationTypeNames.Identifier, name + " ", ClassifiedTextRunStyle.Bold),
+                        new ClassifiedTextRun(PredefinedClassificationTypeNames.Text, definitionParts)),
                     new ClassifiedTextElement(
-                        new ClassifiedTextRun(PredefinedClassificationNames.Text, descriptionParts)));
+                        new ClassifiedTextRun(PredefinedClassificationTypeNames.Text, descriptionParts)));
                 return Task.FromResult(new QuickInfoItem(trackingspan, quickInfoContentDefinition));
             }
         }

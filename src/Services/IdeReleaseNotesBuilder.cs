@@ -24,7 +24,7 @@ internal static class IdeReleaseNotesBuilder
     public static string Write(Index index)
     {
         string tempDir = ContentFileHelpers.PrepareTempDirectory(index, "releasenotes-ide");
-        CopyMediaFiles(index, tempDir);
+        CopyMediaFiles(index, Path.Combine(tempDir, MediaFolderName));
 
         string markdown = BuildMarkdown(index);
         string filePath = Path.Combine(tempDir, "releasenotes.md");
@@ -32,9 +32,8 @@ internal static class IdeReleaseNotesBuilder
         return filePath;
     }
 
-    private static void CopyMediaFiles(Index index, string tempDir)
+    internal static void CopyMediaFiles(Index index, string mediaDir)
     {
-        string mediaDir = Path.Combine(tempDir, MediaFolderName);
         // The media folder is recreated on every run, so files from an earlier build never linger
         // beside the new page.
         Helpers.RecreateDirectory(mediaDir);
@@ -63,6 +62,19 @@ internal static class IdeReleaseNotesBuilder
     private static string BuildMarkdown(Index index)
     {
         var sb = new StringBuilder();
+        AppendHeader(sb, index);
+
+        foreach (IGrouping<string, Feature> area in FeatureGroupingService.GroupAndSortFeatures(index.ReleaseNotes, index.Config))
+        {
+            AppendArea(sb, index, area);
+        }
+
+        AppendFooter(sb);
+        return sb.ToString();
+    }
+
+    internal static void AppendHeader(StringBuilder sb, Index index)
+    {
         sb.AppendLine("---");
         // Front matter carries only major.minor, for example version 17.14. The update level
         // appears in the heading instead.
@@ -78,14 +90,6 @@ internal static class IdeReleaseNotesBuilder
         // form.
         sb.AppendLine("Released on **" + index.ReleaseDate + "**.");
         sb.AppendLine();
-
-        foreach (IGrouping<string, Feature> area in FeatureGroupingService.GroupAndSortFeatures(index.ReleaseNotes, index.Config))
-        {
-            AppendArea(sb, index, area);
-        }
-
-        AppendFooter(sb);
-        return sb.ToString();
     }
 
     private static void AppendArea(StringBuilder sb, Index index, IGrouping<string, Feature> group)
@@ -140,7 +144,7 @@ internal static class IdeReleaseNotesBuilder
         sb.AppendLine("</details>");
     }
 
-    private static void AppendFooter(StringBuilder sb)
+    internal static void AppendFooter(StringBuilder sb)
     {
         sb.AppendLine();
         sb.AppendLine("---");
