@@ -40,15 +40,15 @@ namespace VsGoToMarket
                 }
             }
 
+            // The bug-fix section's last line links the "bugfixes" reference that follows it.
             string bugFixes = ReleaseNotesBuilder.BuildBugFixes(index, 0);
-            sb.AppendLine(bugFixes);
-            IdeReleaseNotesBuilder.AppendFooter(sb);
-
-            // The bug-fix section's last line links this reference.
             if (bugFixes.Length > 0)
             {
+                sb.Append(bugFixes);
                 sb.AppendLine($"[bugfixes]: https://developercommunity.visualstudio.com/search?space=8&stateGroup=closed&ftype=problem&q=fixed+in%3A+{index.Version.Major}.{index.Version.Minor}");
             }
+
+            IdeReleaseNotesBuilder.AppendFooter(sb);
 
             string filePath = Path.Combine(tempDir, "releasenotes.md");
             File.WriteAllText(filePath, sb.ToString());

@@ -15,7 +15,7 @@ namespace VsGoToMarket.Tests
     /// </summary>
     internal class GtmTree
     {
-        public const string YamlFormat = @"^index-(?<version>\d+\.\d+)-(?<moniker>[A-Za-z]+?)(?<level>\d*)(-(?<month>[A-Za-z]+))?$";
+        public const string YamlFormat = @"^index-(?<version>\d+\.\d+)-(?<moniker>[A-Za-z]+)(?<level>\d*)(-(?<month>[A-Za-z]+))?";
 
         public GtmTree()
         {
@@ -58,11 +58,32 @@ namespace VsGoToMarket.Tests
         /// <summary>
         /// A feature page with a valid header; extra header lines and the body are the caller's.
         /// </summary>
-        public string Page(string relativePath, string title, string area, string body = "Some text.", string extraHeaders = "", string author = "alice")
+        public string Page(string relativePath, string title, string area, string body = "Some text.", string extraHeaders = "", string author = "alice", string id = null)
         {
-            string id = Path.GetFileNameWithoutExtension(relativePath).Replace("_", "");
+            id = id ?? "f" + Path.GetFileNameWithoutExtension(relativePath);
             return Write(relativePath,
-                $"---\ntitle: {title}\ndescription: About {title}.\nfeatureId: f{id}\nauthor: {author}\narea: {area}\nthumbnailImage: ../media/thumb.png\n{extraHeaders}---\n\n{body}\n");
+                $"---\ntitle: {title}\ndescription: About {title}.\nfeatureId: {id}\nauthor: {author}\narea: {area}\nthumbnailImage: ../media/thumb.png\n{extraHeaders}---\n\n{body}\n");
+        }
+
+        /// <summary>
+        /// A Preview 2 index whose sections list vscontent.md, three pages of both areas (with an
+        /// image, a video beside its GIF, feedback links and a feature flag) and devcom.md; and two
+        /// bug fixes.
+        /// </summary>
+        public Index Release()
+        {
+            Image("17.14/media/thumb.png");
+            Image("17.14/media/shot.png", 10, 10);
+            Write("17.14/media/clip.mp4", "mp4");
+            Write("17.14/media/clip.gif", "gif");
+            Page("17.14/content/vscontent.md", "VS content", "Productivity");
+            Page("17.14/content/editor.md", "Editor", "Productivity", "![Shot](../media/shot.png)", "devComUrl: https://devcom.example/1\nfeatureFlagName: EditorFlag\n");
+            Page("17.14/content/breakpoints.md", "Breakpoints", "Debugging", "![Clip](../media/clip.mp4)", "surveyUrl: https://survey.example/2\n");
+            Page("17.14/content/search.md", "Search", "Productivity");
+            Page("17.14/content/devcom.md", "Developer Community", "Productivity");
+            Write("17.14/content/_bugfixes.json", "{ \"issues\": [ { \"title\": \"Crash on start.\", \"url\": \"https://bugs.example/1\", \"preview\": 1 }, { \"title\": \"Slow load\", \"url\": \"https://bugs.example/2\", \"preview\": 2 } ] }");
+            string[] pages = { "vscontent.md", "editor.md", "breakpoints.md", "search.md", "devcom.md" };
+            return new Index(Index("17.14/index-17.14-Preview2.yml", pages, pages));
         }
     }
 }
