@@ -64,7 +64,7 @@ namespace VsGoToMarket
             string tempDir = ContentFileHelpers.PrepareTempDirectory(index, "whatsnew");
             string contentDir = Path.Combine(tempDir, "content");
             Directory.CreateDirectory(contentDir);
-            File.Copy(index.FullPath, Path.Combine(tempDir, index.FileName));
+            File.Copy(index.FullPath, Path.Combine(tempDir, index.FileName), true);
 
             Feature[] features = FeatureGroupingService.GetLatestFeatures(index).ToArray();
 

@@ -155,7 +155,6 @@ namespace VsGoToMarket
                 }
                 catch (Exception ex) when (ex is YamlException || ex is InvalidCastException || ex is ArgumentException)
                 {
-                    Headers.Clear();
                     FrontMatterMalformed = true;
                 }
             }
