@@ -50,9 +50,9 @@ namespace VsGoToMarket.Tests
         /// <summary>
         /// An index listing the given pages under "files:" and "releasenotes:".
         /// </summary>
-        public string Index(string relativePath, string[] files, string[] releaseNotes, string releaseDate = "May 13, 2025")
+        public string Index(string relativePath, string[] files, string[] releaseNotes)
         {
-            return Write(relativePath, $"releasedate: {releaseDate}\nfiles:\n{string.Concat(files.Select(f => $"- {f}\n"))}releasenotes:\n{string.Concat(releaseNotes.Select(f => $"- {f}\n"))}");
+            return Write(relativePath, $"releasedate: May 13, 2025\nfiles:\n{string.Concat(files.Select(f => $"- {f}\n"))}releasenotes:\n{string.Concat(releaseNotes.Select(f => $"- {f}\n"))}");
         }
 
         /// <summary>
