@@ -4,6 +4,7 @@ using System.Windows;
 using System.ComponentModel.Composition;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Community.VisualStudio.Toolkit;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
@@ -61,7 +62,7 @@ public class CopyFeaturesToClipboardCommand : IWorkspaceCommandHandler
         foreach (var featureGroup in features)
         {
             htmlBuilder.AppendLine();
-            htmlBuilder.AppendLine($"<h2>{featureGroup.Key}</h2>");
+            htmlBuilder.AppendLine($"<h2>{WebUtility.HtmlEncode(featureGroup.Key)}</h2>");
             htmlBuilder.AppendLine("<ul>");
             
             // In Markdown the area name is a plain line followed by a blank line, not a heading.
@@ -70,7 +71,7 @@ public class CopyFeaturesToClipboardCommand : IWorkspaceCommandHandler
             
             foreach (var feature in featureGroup)
             {
-                htmlBuilder.AppendLine($"<li><b>{feature.Title}</b>: {feature.Description}</li>");
+                htmlBuilder.AppendLine($"<li><b>{WebUtility.HtmlEncode(feature.Title)}</b>: {WebUtility.HtmlEncode(feature.Description)}</li>");
                 markdownBuilder.AppendLine($"- {feature.Title}: {feature.Description}");
             }
             

@@ -68,8 +68,9 @@ public class GenerateBulletinsCommand : IWorkspaceCommandHandler
         {
             // Falls back to the DevCom link when LearnMoreUrl is null or empty.
             string learnMoreLink = string.IsNullOrEmpty(feature.LearnMoreUrl) ? feature.DevComUrl : feature.LearnMoreUrl;
-            // Links containing lower-case "youtube" get the video label.
-            string learnMoreDescription = learnMoreLink.Contains("youtube") ? "Watch video" : "Learn more";
+            // Links containing lower-case "youtube" get the video label; a feature with neither link
+            // gets "Learn more" and no link.
+            string learnMoreDescription = learnMoreLink?.Contains("youtube") == true ? "Watch video" : "Learn more";
 
             // Padding guarantees at least 16 bytes for the Guid constructor. For example, "abc"
             // becomes "abc-------------". The same FeatureID always yields the same id, and IDs

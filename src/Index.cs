@@ -21,18 +21,17 @@ namespace VsGoToMarket
         private static readonly ConcurrentDictionary<string, DateTime> _directoryCacheTime = new ConcurrentDictionary<string, DateTime>();
         private static readonly TimeSpan _cacheExpiry = TimeSpan.FromMinutes(2);
 
-        public Index(string fullPath) 
+        public Index(string fullPath) : this(fullPath, null)
+        {
+        }
+
+        public Index(string fullPath, Config config)
         {
             FullPath = fullPath;
             FileName = Path.GetFileName(fullPath);
-            // Runs before the two-argument constructor body assigns _config, so a config is always
-            // loaded from disk here even when one was passed in; the passed one then replaces it.
-            ParseFileName();
-        }
-
-        public Index(string fullPath, Config config) : this(fullPath)
-        {
+            // A config passed in is used as it is; only without one is it loaded from disk.
             _config = config;
+            ParseFileName();
         }
 
         public string FileName { get; }

@@ -36,9 +36,10 @@ namespace VsGoToMarket
             }
 
             Config config = await Config.LoadAsync(dialog.FileName);
-            // baseDir is made relative to the config file: forward slashes become backslashes and
-            // leading slashes and dots are stripped, so "./content" gives "<config dir>\content".
-            var folder = Path.Combine(Path.GetDirectoryName(dialog.FileName), config.BaseDir.Replace('/','\\').TrimStart('/', '\\', '.'));
+            // baseDir is made relative to the config file: forward slashes become backslashes,
+            // leading and trailing slashes are stripped and dot folders resolved, so "./content"
+            // gives "<config dir>\content" and "../content" "<parent dir>\content".
+            var folder = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(dialog.FileName), config.BaseDir.Replace('/','\\').Trim('\\')));
 
             if (Directory.Exists(folder))
             {

@@ -273,7 +273,7 @@ namespace VsGoToMarket
             else
             {
                 // Check that size meets standards
-                Image img = Image.FromFile(thumbnail.FullName);
+                using Image img = Image.FromFile(thumbnail.FullName);
 
                 // NOTE: AND, not OR. Doesn't have to be large in both dimensions
                 if (img.Width < 500 && img.Height < 281)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
@@ -76,7 +77,14 @@ namespace VsGoToMarket
             // Cancel any existing validation for the same file path.
             if (_validationCancellationTokens.TryGetValue(filePath, out CancellationTokenSource cts))
             {
-                cts.Cancel();
+                // The earlier run may have ended and disposed its source in the meantime.
+                try
+                {
+                    cts.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
 
             cts = new CancellationTokenSource();
@@ -116,8 +124,8 @@ namespace VsGoToMarket
 #pragma warning restore CA1031 // Do not catch general exception types
             finally
             {
-                // Always ensure any saved cancellation token for this file path is removed from the dict.
-                _validationCancellationTokens.TryRemove(filePath, out _);
+                // Always ensure this run's cancellation token is removed from the dict, leaving a newer run's in place.
+                ((ICollection<KeyValuePair<string, CancellationTokenSource>>)_validationCancellationTokens).Remove(new KeyValuePair<string, CancellationTokenSource>(filePath, cts));
                 cts.Dispose();
             }
         }
@@ -137,7 +145,13 @@ namespace VsGoToMarket
             {
                 if (_validationCancellationTokens.TryGetValue(doc.FilePath, out CancellationTokenSource cts))
                 {
-                    cts.Cancel();
+                    try
+                    {
+                        cts.Cancel();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                     _validationCancellationTokens.TryRemove(doc.FilePath, out _);
                 }
 

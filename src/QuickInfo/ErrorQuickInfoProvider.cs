@@ -25,8 +25,8 @@ internal class ErrorQuickInfoProvider : IAsyncQuickInfoSourceProvider
         // The aggregator is created lazily, only on the first hover, and the Lazy is tied to this
         // buffer.
         Lazy<ITagAggregator<IErrorTag>> tagger = new(() => TagAggregatorService.CreateTagAggregator<IErrorTag>(textBuffer));
-        // One source per buffer: later calls reuse the stored source, and the new Lazy built on
-        // each call is discarded.
-        return textBuffer.Properties.GetOrCreateSingletonProperty(() => new ErrorQuickInfoSource(textBuffer, tagger));
+        // A new source on each call: the editor disposes a source when its view closes, so one
+        // shared by every view of the buffer would stop the tooltips in the views still open.
+        return new ErrorQuickInfoSource(textBuffer, tagger);
     }
 }

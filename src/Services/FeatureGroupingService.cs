@@ -13,9 +13,9 @@ static class FeatureGroupingService
     {
         // Exclude vscontent.md and devcom.md from normal grouping
         IEnumerable<Feature> filtered = features;
-        // devcom.md and vscontent.md are pulled out of normal grouping only when vscontent.md
-        // exists; otherwise devcom.md also appears in its area group and again as the last group.
-        if (features.Any(f => f.FileName.Contains("vscontent.md")))
+        // devcom.md and vscontent.md are pulled out of normal grouping whenever either exists, so
+        // each appears once, in its own group below.
+        if (features.Any(f => f.FileName.Contains("vscontent.md") || f.FileName.Contains("devcom.md")))
         {
             filtered = features.Where(f => !f.FileName.Contains("devcom.md") && !f.FileName.Contains("vscontent.md"));
         }

@@ -128,6 +128,8 @@ internal static class MarkdownProcessingService
     }
 
     private static readonly Regex _keyboardWordRegex = new Regex(@"[\w\.]+", RegexOptions.Compiled);
-    private static readonly Regex _keyboardPattern = new Regex(@"`(?=.*\b(Ctrl|Shift|Alt|F(\d|11|12))\b)[^`]*`", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // A code span that names a key; it opens only after an even number of backticks on its line,
+    // so the text between two ordinary code spans is never taken for one.
+    private static readonly Regex _keyboardPattern = new Regex(@"(?<=^[^`\n]*(`[^`\n]*`[^`\n]*)*)`(?=[^`]*\b(Ctrl|Shift|Alt|F(\d|11|12))\b)[^`]*`", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
     private static readonly Regex _normalizePlusSpacingRegex = new Regex(@"</kbd>\s*\+\s*<kbd>", RegexOptions.Compiled);
 }

@@ -42,12 +42,15 @@ namespace VsGoToMarket.Validation
         private void OnValidated(object sender, IEnumerable<Error> errors)
         {
             IEnumerable<Error> fileErrors = errors.Where(e => e.Document.Equals(_filePath, System.StringComparison.OrdinalIgnoreCase));
+            // The old errors' squiggles change too, so the changed span covers them as well.
+            IEnumerable<Error> changed = fileErrors.Concat(_errors);
             _errors = fileErrors.OrderBy(e => e.Position).ToList();
 
-            if (fileErrors.Any())
+            if (changed.Any())
             {
-                int start = System.Math.Max(fileErrors.Min(e => e.Position), 0);
-                int end = System.Math.Max(fileErrors.Max(e => e.Position), 0);
+                int start = System.Math.Max(changed.Min(e => e.Position), 0);
+                // Up to the end of the last error's line, so that error's own extent is included.
+                int end = _buffer.CurrentSnapshot.GetLineFromPosition(System.Math.Max(changed.Max(e => e.Position), 0)).End;
                 TagsChanged?.Invoke(this, new SnapshotSpanEventArgs(new SnapshotSpan(_buffer.CurrentSnapshot, start, end - start)));
             }
             else
@@ -81,13 +84,13 @@ namespace VsGoToMarket.Validation
                 yield break;
             }
 
-            // Get the span corresponding to the current error.
-            if (spans[0].IsEmpty)
+            // Get the spans corresponding to the current errors.
+            if (spans.All(s => s.IsEmpty))
             {
                 yield break;
             }
 
-            IEnumerable<Error> errors = _errors.Where(e => spans[0].Contains(e.Position));
+            IEnumerable<Error> errors = _errors.Where(e => spans.Any(s => s.Contains(e.Position)));
 
             foreach (Error error in errors)
             {

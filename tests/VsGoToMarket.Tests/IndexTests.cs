@@ -27,6 +27,10 @@ namespace VsGoToMarket.Tests
             Assert.Equal(new[] { "old.md", "mid.md", "gap.md", "new.md" }, index.WhatsNew.Select(f => Path.GetFileName(f.FileName)));
             // A feature left out of Preview 2 counts as new again in Preview 3.
             Assert.Equal(new[] { 1, 2, 3, 3 }, index.WhatsNew.Select(f => index.FeatureFirstIntroducedIn(f).Level));
+
+            // A config passed in serves a file with no .gtmconfig above it.
+            string outside = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gtm-tests", System.Guid.NewGuid().ToString("N"))).FullName;
+            Assert.Equal(3, new Index(Path.Combine(outside, "index-17.14-Preview3.yml"), index.Config).Level);
         }
 
         [Fact]

@@ -80,6 +80,13 @@ namespace VsGoToMarket.Tests
             Assert.Single(text.Split('\n'), l => l.Contains("Manage Preview Features"));
             Assert.Contains("![Clip](media/clip.gif)", text);
             Assert.Equal(new[] { "clip.gif", "shot.png" }, Directory.GetFiles(media).Select(Path.GetFileName).OrderBy(n => n));
+
+            // Without vscontent.md, devcom.md still stands only in its own last group.
+            var tree = new GtmTree();
+            tree.Page("17.14/content/devcom.md", "Developer Community", "Productivity");
+            string devcomOnly = File.ReadAllText(IdeReleaseNotesBuilder.Write(new Index(tree.Index("17.14/index-17.14-Preview1.yml", new[] { "devcom.md" }, new[] { "devcom.md" }))));
+            AssertInOrder(devcomOnly, "### zzz", "Developer Community</strong>");
+            Assert.Single(devcomOnly.Split('\n'), l => l.Contains("Developer Community</strong>"));
         }
     }
 }

@@ -36,12 +36,12 @@ namespace VsGoToMarket.Tests
             var tree = new GtmTree();
             var index = new Index(tree.Index("17.14/index-17.14-Preview1.yml", new[] { "page.md" }, new string[0]));
             string page = tree.Page("17.14/content/page.md", "Page", "Productivity",
-                "### How\r\n\r\n![Clip](../media/clip.mp4)\r\n\r\nRun [Format](vscmd://Edit.FormatDocument) {.cmd} from **Tools > Options**.\r\n\r\nPress `Ctrl+K, Ctrl+D` or see [docs](https://learn.microsoft.com/visualstudio/ide).");
+                "### How\r\n\r\n![Clip](../media/clip.mp4)\r\n\r\nRun [Format](vscmd://Edit.FormatDocument) {.cmd} from **Tools > Options**.\r\n\r\nPress `Ctrl+K, Ctrl+D` or see [docs](https://learn.microsoft.com/visualstudio/ide).\r\n\r\nUse `Find` or press Ctrl+F in `Search`.");
 
             string markdown = MarkdownProcessingService.TransformFeatureMarkdown(index, new Feature(page));
 
             Assert.Equal("##### How\n\n![Clip](media/17.14/clip.gif)\n\nRun <strong>Format</strong> from **Tools → Options**.\n\n"
-                + "Press <kbd>Ctrl</kbd>+<kbd>K</kbd>, <kbd>Ctrl</kbd>+<kbd>D</kbd> or see [docs](/visualstudio/ide).", markdown);
+                + "Press <kbd>Ctrl</kbd>+<kbd>K</kbd>, <kbd>Ctrl</kbd>+<kbd>D</kbd> or see [docs](/visualstudio/ide).\n\nUse `Find` or press Ctrl+F in `Search`.", markdown);
         }
 
         [Fact]
