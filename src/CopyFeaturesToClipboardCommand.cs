@@ -111,6 +111,6 @@ public class CopyFeaturesToClipboardCommand : IWorkspaceCommandHandler
     private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
     {
         // Command 1008 in the package command group.
-        return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1008;
+        return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.CopyFeaturesToClipboard;
     }
 }

@@ -119,6 +119,6 @@ public class GenerateBulletinsCommand : IWorkspaceCommandHandler
     private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
     {
         // Command 1005 in the package command group.
-        return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1005;
+        return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.GenerateBulletins;
     }
 }

@@ -77,7 +77,7 @@ namespace VsGoToMarket
         private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
         {
             // Each handler answers for one command ID in the package group; here it is 1004.
-            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1004u;
+            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.GenerateReleaseNotes;
         }
     }
 
@@ -155,7 +155,7 @@ namespace VsGoToMarket
 
         private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
         {
-            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1009u;
+            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.GenerateReleaseNotesIde;
         }
     }
 }

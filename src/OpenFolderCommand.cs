@@ -8,7 +8,7 @@ using Microsoft.Win32;
 
 namespace VsGoToMarket
 {
-    [Command(1000)]
+    [Command(PackageIds.OpenFolder)]
     internal sealed class OpenFolderCommand : BaseCommand<OpenFolderCommand>
     {
         protected override async Task ExecuteAsync(OleMenuCmdEventArgs e)

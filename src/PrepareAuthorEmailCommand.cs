@@ -143,7 +143,7 @@ namespace VsGoToMarket
 
         private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
         {
-            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1010u;
+            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.CreateAuthorEmail;
         }
     }
 }

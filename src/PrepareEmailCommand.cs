@@ -166,7 +166,7 @@ namespace VsGoToMarket
 
         private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
         {
-            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1007u;
+            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.CreateEmail;
         }
     }
 }

@@ -84,7 +84,7 @@ namespace VsGoToMarket
         private static bool IsSupportedCommand(Guid pguidCmdGroup, uint nCmdID)
         {
             // Command ID 1006 in the package group; the other rules match the sibling handlers.
-            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == 1006u;
+            return pguidCmdGroup == PackageGuids.VsGoToMarket && nCmdID == PackageIds.PreparePullRequest;
         }
     }
 }
