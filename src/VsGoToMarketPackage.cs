@@ -15,10 +15,10 @@ using Task = System.Threading.Tasks.Task;
 namespace VsGoToMarket
 {
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
-    [InstalledProductRegistration("VS GTM", "Facilitates the viewing and edting of What's New content for Visual Studio", "1.0.205")]
+    [InstalledProductRegistration(Vsix.Name, Vsix.Description, Vsix.Version)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [Guid(PackageGuids.VsGoToMarketString)]
-    [ProvideAutoLoad("{E80EF1CB-6D64-4609-8FAA-FEACFD3BC89F}", PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideBindingPath]
     [ProvideFileIcon(".gtmconfig", "KnownMonikers.Megaphone")]
     public sealed class VsGoToMarketPackage : ToolkitPackage
@@ -34,13 +34,13 @@ namespace VsGoToMarket
 
             using (var rkey = this.UserRegistryRoot.CreateSubKey(key))
             {
-                rkey.SetValue("", "https://www.vsixgallery.com/feed/extension/VsGoToMarket.af4b0801-a686-4952-ac47-a5975e9650d5");
+                rkey.SetValue("", "https://www.vsixgallery.com/feed/extension/" + Vsix.Id);
 
                 rkey.SetValue("Priority", 100, RegistryValueKind.DWord);
 
                 rkey.SetValue("Protocol", "ATOM Feed");
 
-                rkey.SetValue("DisplayName", "VS GTM");
+                rkey.SetValue("DisplayName", Vsix.Name);
             }
         }
     }
