@@ -75,15 +75,15 @@ namespace VsGoToMarket
                 return new Index(FullPath.Replace($"{Moniker}{Level}.yml", $"{Moniker}{Level - 1}.yml"));
             }
 
-            string dir;
+            string previousMonth;
             string previous;
 
             if (IsMonthlyUpdate)
             {   // Switching between versions
                 // The month name of the prior month, e.g. a "-March.yml" file looks for
                 // "-February.yml"; January wraps to "December".
-                dir = Month.AddMonths(-1).ToString("MMMM");
-                previous = FullPath.Replace($"-{Month:MMMM}.yml", "-" + dir + ".yml");
+                previousMonth = Month.AddMonths(-1).ToString("MMMM");
+                previous = FullPath.Replace($"-{Month:MMMM}.yml", "-" + previousMonth + ".yml");
 
                 if (File.Exists(previous))
                 {

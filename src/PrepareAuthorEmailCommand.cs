@@ -131,8 +131,8 @@ namespace VsGoToMarket
 
             // FileMode.Create truncates the file, so the rewritten content fully replaces the
             // original.
-            using (FileStream reader = File.Open(emlFile, FileMode.Create))
-            using (var writer = new BinaryWriter(reader))
+            using (FileStream stream = File.Open(emlFile, FileMode.Create))
+            using (var writer = new BinaryWriter(stream))
             {
                 writer.Write(Encoding.UTF8.GetBytes(content));
             }

@@ -154,8 +154,8 @@ namespace VsGoToMarket
                 // Turns the saved message into a draft the mail client will open for editing.
                 content = Regex.Replace(content, @"From: .*?\r\n", "X-Unsent: 1\r\n");
 
-                using (FileStream reader = File.Open(emlFile, FileMode.Create))
-                using (var writer = new BinaryWriter(reader))
+                using (FileStream stream = File.Open(emlFile, FileMode.Create))
+                using (var writer = new BinaryWriter(stream))
                 {
                     writer.Write(Encoding.UTF8.GetBytes(content));
                 }

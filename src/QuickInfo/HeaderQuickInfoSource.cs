@@ -70,23 +70,23 @@ internal class HeaderQuickInfoSource : IAsyncQuickInfoSource
     {
         ITextSnapshotLine line = point.GetContainingLine();
         int offset = point.Position - line.Start.Position;
-        var background = line.GetTextIncludingLineBreak();
+        var lineText = line.GetTextIncludingLineBreak();
 
         int start = offset;
         // The word grows in both directions over letters and digits only, so a hyphen or colon
         // ends it. On a non-word character the word is empty.
-        while (start > 0 && char.IsLetterOrDigit(background[start - 1]))
+        while (start > 0 && char.IsLetterOrDigit(lineText[start - 1]))
         {
             start--;
         }
 
         int end = offset;
-        while (end < background.Length && char.IsLetterOrDigit(background[end]))
+        while (end < lineText.Length && char.IsLetterOrDigit(lineText[end]))
         {
             end++;
         }
 
-        word = background.Substring(start, end - start);
+        word = lineText.Substring(start, end - start);
 
         return point.Snapshot.CreateTrackingSpan(start + line.Start.Position, end - start, SpanTrackingMode.EdgeExclusive);
     }

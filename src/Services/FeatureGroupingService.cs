@@ -32,10 +32,10 @@ static class FeatureGroupingService
         }
 
         // Add devcom.md last (area "zzz")
-        Feature devComm = features.FirstOrDefault(f => f.FileName.EndsWith("devcom.md"));
-        if (devComm != null)
+        Feature devCom = features.FirstOrDefault(f => f.FileName.EndsWith("devcom.md"));
+        if (devCom != null)
         {
-            grouped.Add(new Grouping<string, Feature>("zzz", new[] { devComm }));
+            grouped.Add(new Grouping<string, Feature>("zzz", new[] { devCom }));
         }
 
         return grouped;
