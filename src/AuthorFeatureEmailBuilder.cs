@@ -64,8 +64,8 @@ namespace VsGoToMarket
             // colspan 99 lets the title span every author column without knowing how many there
             // are.
             body.AppendLine("<tr><td colspan=\"99\" style=\"text-align:left;font-size:12px;color:#666;padding-bottom:4px\">Features</td></tr>");
-            body.Append($"<tr><td width=\"32\" height=\"{160}\" valign=\"bottom\" style=\"height:{160}px;text-align:right;color:#666;border-right:1px solid #999;border-bottom:1px solid #999;padding-right:5px\">");
-            body.Append($"<table role=\"presentation\" width=\"100%\" height=\"{160}\" cellspacing=\"0\" cellpadding=\"0\"><tr><td valign=\"top\" style=\"color:#666\">{maxCount}</td></tr><tr><td valign=\"bottom\" style=\"color:#666\">0</td></tr></table></td>");
+            body.Append("<tr><td width=\"32\" height=\"160\" valign=\"bottom\" style=\"height:160px;text-align:right;color:#666;border-right:1px solid #999;border-bottom:1px solid #999;padding-right:5px\">");
+            body.Append($"<table role=\"presentation\" width=\"100%\" height=\"160\" cellspacing=\"0\" cellpadding=\"0\"><tr><td valign=\"top\" style=\"color:#666\">{maxCount}</td></tr><tr><td valign=\"bottom\" style=\"color:#666\">0</td></tr></table></td>");
 
             foreach (var authorGroup in authorGroups)
             {
@@ -74,7 +74,7 @@ namespace VsGoToMarket
                 // above; e.g. 3 of a maximum 6 gives 68px. The 16px floor keeps a single feature
                 // visible, and maxCount is at least 1 because empty input returned earlier.
                 var barHeight = Math.Max(16, featureCount * 136 / maxCount);
-                body.Append($"<td width=\"80\" height=\"{160}\" valign=\"bottom\" style=\"width:80px;height:{160}px;border-bottom:1px solid #999;padding:0 8px\">");
+                body.Append($"<td width=\"80\" height=\"160\" valign=\"bottom\" style=\"width:80px;height:160px;border-bottom:1px solid #999;padding:0 8px\">");
                 body.Append($"<table role=\"presentation\" align=\"center\" cellspacing=\"0\" cellpadding=\"0\"><tr><td style=\"padding-bottom:3px;font-weight:bold\">{featureCount}</td></tr>");
                 body.Append($"<tr><td width=\"42\" height=\"{barHeight}\" bgcolor=\"#0078d4\" style=\"width:42px;height:{barHeight}px;background-color:#0078d4\">&nbsp;</td></tr></table></td>");
             }

@@ -284,7 +284,7 @@ namespace VsGoToMarket
                 {
                     // Reached only when at least one side meets its minimum, so height is never
                     // zero here; 500x281 gives about 1.779.
-                    double ratio = (double)img.Width / (double)img.Height;
+                    double ratio = (double)img.Width / img.Height;
 
                     // Some thumbnails are 1.78 wide and some 1.79. Between 1.75 and 1.8 is good enough
                     if (ratio < 1.75 || ratio > 1.80)
